@@ -12,6 +12,8 @@ namespace UniformSoftInstaller.Tests
 	public class InstallerTests : IDisposable
 	{
 		private const string Office = @"Software\Microsoft\Office";
+		private const string Helper = "UniformInvoiceSoftwareHelper";
+		private static readonly string Library = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Excel", "Library");
 		private readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
 		public InstallerTests()
@@ -23,6 +25,19 @@ namespace UniformSoftInstaller.Tests
 		{
 			Registry.CurrentUser.DeleteSubKeyTree(Office, false);
 			Directory.Delete(temp, true);
+			if (Directory.Exists(Library))
+			{
+				Directory.Delete(Library, true);
+			}
+		}
+
+		// 1 when the Excel stand-in has the add-in installed, 0 when not
+		private static object AddIn(string fullname)
+		{
+			using (var key = Registry.CurrentUser.CreateSubKey(Office + @"\16.0\Excel\Add-in Manager"))
+			{
+				return key.GetValue(fullname);
+			}
 		}
 
 		private int Run(string args)
@@ -70,6 +85,39 @@ namespace UniformSoftInstaller.Tests
 
 			Assert.Equal(new[] { "other", "text" }, DisabledItems("16.0"));
 			Assert.Empty(DisabledItems("12.0"));
+		}
+
+		[Theory]
+		[InlineData(Helper + ".xlam")]
+		[InlineData(Helper + ".xla")]
+		public void InstallReplacesTheOlderHelperWithTheOneInTheTempFolder(string fileName)
+		{
+			string older = Path.Combine(Directory.CreateDirectory(Library).FullName, Helper + "-1.0.xla");
+			File.WriteAllText(older, "older");
+			using (var key = Registry.CurrentUser.CreateSubKey(Office + @"\16.0\Excel\Add-in Manager"))
+			{
+				key.SetValue(older, 1);
+			}
+			File.WriteAllText(Path.Combine(temp, fileName), "new");
+
+			Assert.Equal(0, Run(""));
+
+			Assert.Equal("new", File.ReadAllText(Path.Combine(Library, fileName)));
+			Assert.Equal(1, AddIn(Library + @"\" + fileName));
+			Assert.Equal(0, AddIn(older));
+			Assert.False(File.Exists(older));
+		}
+
+		[Fact]
+		public void UninstallDisablesAndDeletesTheInstalledHelper()
+		{
+			File.WriteAllText(Path.Combine(temp, Helper + ".xlam"), "new");
+			Assert.Equal(0, Run(""));
+
+			Assert.Equal(0, Run("/uninstall"));
+
+			Assert.Equal(0, AddIn(Library + @"\" + Helper + ".xlam"));
+			Assert.False(File.Exists(Path.Combine(Library, Helper + ".xlam")));
 		}
 	}
 }
