@@ -43,6 +43,7 @@ namespace UniformSoftInstaller
 			catch (Exception ex)
 			{
 			}
+			SetStartUpCheckbox(fPromptBeforeEnablingProgram);
 
 			if (bInstall)
 			{

@@ -25,6 +25,8 @@ namespace Excel
 
 		public AddIns addins { get; } = new AddIns();
 
+		public ComAddIns ComAddins { get; } = new ComAddIns();
+
 		public void quit()
 		{
 		}
@@ -104,6 +106,56 @@ namespace Excel
 		{
 			get { return Equals(Registry.GetValue(@"HKEY_CURRENT_USER\" + AddIns.Key, fullname, 0), 1); }
 			set { Registry.SetValue(@"HKEY_CURRENT_USER\" + AddIns.Key, fullname, value ? 1 : 0); }
+		}
+	}
+
+	// COM add-ins, where Office registers them: a key per ProgID, values Description and LoadBehavior (3 when connected).
+	public class ComAddIns
+	{
+		private const string Key = @"Software\Microsoft\Office\Excel\Addins";
+		private readonly string[] progIds;
+
+		public ComAddIns()
+		{
+			using (var key = Registry.CurrentUser.OpenSubKey(Key))
+			{
+				progIds = key?.GetSubKeyNames() ?? new string[0];
+			}
+		}
+
+		public int count
+		{
+			get { return progIds.Length; }
+		}
+
+		public ComAddIn this[int index]
+		{
+			get { return new ComAddIn(@"HKEY_CURRENT_USER\" + Key + @"\" + progIds[index - 1]); }
+		}
+	}
+
+	public class ComAddIn
+	{
+		private readonly string key;
+
+		public ComAddIn(string key)
+		{
+			this.key = key;
+		}
+
+		public string description
+		{
+			get { return (string)Registry.GetValue(key, "Description", ""); }
+		}
+
+		public bool Connect
+		{
+			get { return Equals(Registry.GetValue(key, "LoadBehavior", 0), 3); }
+		}
+
+		public bool connect
+		{
+			set { Registry.SetValue(key, "LoadBehavior", value ? 3 : 2); }
 		}
 	}
 }

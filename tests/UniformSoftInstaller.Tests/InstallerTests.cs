@@ -119,5 +119,24 @@ namespace UniformSoftInstaller.Tests
 			Assert.Equal(0, AddIn(Library + @"\" + Helper + ".xlam"));
 			Assert.False(File.Exists(Path.Combine(Library, Helper + ".xlam")));
 		}
+
+		[Fact]
+		public void UninstallSetsTheUisAndCalendarComAddInsToStartWithExcel()
+		{
+			string[] progIds = { "uis.connect", "OKEXLCAL.Connect", "Other.Connect" };
+			string[] descriptions = { "Uniform Invoice Software", "Pop-up Excel Calendar", "Other" };
+			for (int i = 0; i < progIds.Length; i++)
+			{
+				using (var key = Registry.CurrentUser.CreateSubKey(Office + @"\Excel\Addins\" + progIds[i]))
+				{
+					key.SetValue("Description", descriptions[i]);
+					key.SetValue("LoadBehavior", 2);
+				}
+			}
+
+			Assert.Equal(0, Run("/uninstall"));
+
+			Assert.Equal(new object[] { 3, 3, 2 }, progIds.Select(progId => Registry.CurrentUser.OpenSubKey(Office + @"\Excel\Addins\" + progId).GetValue("LoadBehavior")));
+		}
 	}
 }
