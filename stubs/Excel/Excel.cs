@@ -25,7 +25,10 @@ namespace Excel
 
 		public AddIns addins { get; } = new AddIns();
 
-		public ComAddIns ComAddins { get; } = new ComAddIns();
+		public ComAddIns ComAddins
+		{
+			get { return new ComAddIns(); }
+		}
 
 		public void quit()
 		{

@@ -72,14 +72,8 @@ namespace Microsoft.VisualBasic
 
 		public static string Replace(string Expression, string Find, string Replacement, int Start = 1, int Count = -1, CompareMethod Compare = CompareMethod.Binary)
 		{
-			string rest = Expression.Substring(Start - 1), result = "";
-			int at;
-			while (Count-- != 0 && Len(Find) != 0 && (at = rest.IndexOf(Find, Comparison(Compare))) >= 0)
-			{
-				result += rest.Substring(0, at) + Replacement;
-				rest = rest.Substring(at + Find.Length);
-			}
-			return result + rest;
+			// Count replacements split the text into Count + 1 parts.
+			return string.Join(Replacement, Split(Expression.Substring(Start - 1), Find, Count + 1, Compare));
 		}
 
 		public static string[] Split(string Expression, string Delimiter = " ", int Limit = -1, CompareMethod Compare = CompareMethod.Binary)
