@@ -90,6 +90,9 @@ namespace UniformSoftInstaller
 				if (!My.MyProject.Computer.FileSystem.FileExists(path))
 				{
 					Interaction.MsgBox("Cannot find the helper addin for Uniform Invoice Software.", Microsoft.VisualBasic.MsgBoxStyle.Critical, APP_TITLE);
+					foreach (var wb in objExcel.Workbooks)
+						wb.close(false);
+					objExcel.quit();
 					return;
 				}
 
@@ -118,15 +121,20 @@ namespace UniformSoftInstaller
 					objExcel.workbooks.add();
 				}
 
-				My.MyProject.Computer.FileSystem.CopyFile(path, installLocation + fileName, true);
-				newAddIn = objExcel.addins.add(installLocation + fileName, false);
-				newAddIn.Installed = true;
-
-				foreach (var wb in objExcel.Workbooks)
-					wb.close(false);
-				if (objExcel is not null)
+				try
 				{
-					objExcel.quit();
+					My.MyProject.Computer.FileSystem.CopyFile(path, installLocation + fileName, true);
+					newAddIn = objExcel.addins.add(installLocation + fileName, false);
+					newAddIn.Installed = true;
+				}
+				finally
+				{
+					foreach (var wb in objExcel.Workbooks)
+						wb.close(false);
+					if (objExcel is not null)
+					{
+						objExcel.quit();
+					}
 				}
 			}
 			else
@@ -304,7 +312,7 @@ namespace UniformSoftInstaller
 
 					try
 					{
-						excApp.close(false);
+						excApp.quit();
 					}
 					catch (Exception ex)
 					{
