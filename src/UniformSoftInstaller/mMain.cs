@@ -65,7 +65,7 @@ namespace UniformSoftInstaller
 			// Open an blank spreadsheet to load objExcel.LibraryPath.
 			objExcel.Workbooks.Add();
 			// this is path where "UniformInvoiceSoftwareHelper.xlam" should be installed to
-			string installLocation = (string)objExcel.LibraryPath;
+			string installLocation = objExcel.LibraryPath;
 			if (Strings.Right(installLocation, 1) != @"\")
 			{
 				installLocation = installLocation + @"\";
@@ -144,7 +144,7 @@ namespace UniformSoftInstaller
 				{
 					if (Strings.InStr((string)oAddIn.name, addinName, CompareMethod.Text) != 0)
 					{
-						oldAddinPath = (string)oAddIn.fullname;
+						oldAddinPath = oAddIn.fullname;
 						// disable the addin
 						oAddIn.Installed = false;
 						break;
@@ -229,7 +229,7 @@ namespace UniformSoftInstaller
 								{
 									if (Strings.InStr(fileName, strRemoveItems[j], CompareMethod.Text) != 0)
 									{
-										strDeleteValueNames = Conversions.ToString(strDeleteValueNames + Interaction.IIf(strDeleteValueNames == "", "", ",") + valueName);
+										strDeleteValueNames = strDeleteValueNames + Interaction.IIf(strDeleteValueNames == "", "", ",") + valueName;
 									}
 								}
 							}

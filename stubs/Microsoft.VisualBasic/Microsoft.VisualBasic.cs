@@ -138,11 +138,6 @@ namespace Microsoft.VisualBasic.CompilerServices
 		{
 			return Convert.ToInt32(Value);
 		}
-
-		public static string ToString(object Value)
-		{
-			return Value?.ToString();
-		}
 	}
 }
 
